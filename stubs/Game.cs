@@ -20,8 +20,7 @@ public class EffectArea : MonoBehaviour
         None = 0,
         Heat = 1,
         Fire = 2,
-        PlayerBase = 4,
-        Burning = 8
+        PlayerBase = 4
     }
 
     private static readonly List<EffectArea> AllAreas = new List<EffectArea>();
