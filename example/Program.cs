@@ -70,6 +70,7 @@ internal static class Program
         System.Console.WriteLine("unloaded: layer " + Coverage.Current + ", map graphics " + UnityEngine.Object.FindObjectsOfType<MaskableGraphic>().Count(g => g != _image)
             + ", ground objects " + (GameObject.Find("BaseCoverageGround") == null ? 0 : 1)
             + ", textures " + UnityEngine.Object.FindObjectsOfType<Texture2D>().Count(t => t != Texture2D.whiteTexture));
+        Directory.Delete(BaseUnityPlugin.ConfigFolder, true);
         return 0;
     }
 

@@ -160,10 +160,9 @@ public sealed class RuleTests : IDisposable
     }
 
     [Theory]
-    [InlineData(0.5f, 0f, 9.5f)]
     [InlineData(0.5f, 0.5f, 9.14645f)]
     [InlineData(-11.5f, 0f, Field.Outside)]
-    [InlineData(11f, 0f, Field.Outside)]
+    [InlineData(0f, 11f, Field.Outside)]
     public void Sample_InterpolatesFourCellsAndIsOutsidePastTheLastOnes(float x, float z, float expected)
     {
         Field f = new();

@@ -159,6 +159,7 @@ internal sealed class World : IDisposable
     public void Dispose()
     {
         Clear();
+        Directory.Delete(BaseUnityPlugin.ConfigFolder, true);
         System.Console.SetOut(_out);
     }
 }
