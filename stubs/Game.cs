@@ -147,8 +147,7 @@ public class Minimap : MonoBehaviour
 {
     public enum MapMode
     {
-        None,
-        Small,
+        Small = 1,
         Large
     }
 
