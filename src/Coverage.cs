@@ -277,6 +277,8 @@ namespace BaseCoverage
                     shape.MaxX = bounds.max.x;
                     shape.MinZ = bounds.min.z;
                     shape.MaxZ = bounds.max.z;
+                    // Field samples off the ground at A's height, so A is the collider's centre.
+                    shape.A = bounds.center;
                     LogKind(col);
                     return shape;
 

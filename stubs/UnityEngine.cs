@@ -208,6 +208,8 @@ namespace UnityEngine
     public struct Bounds
     {
         public Vector3 min, max;
+
+        public Vector3 center => (min + max) * 0.5f;
     }
 
     /// <summary>Only a scale: the one kind of matrix src/ builds, for GUI.matrix.</summary>

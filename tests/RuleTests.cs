@@ -112,15 +112,18 @@ public sealed class RuleTests : IDisposable
     }
 
     [Fact]
-    public void Field_AtGroundSkipsCellsWithNoTerrain()
+    public void Field_AtGroundSkipsCellsWithNoTerrainAndOffTheGroundTestsEachShapeAtItsHeight()
     {
         _w.Sphere(95, 0, 10);
+        _w.Area<BoxCollider>(-50, 0, b => b.size = new Vector3(8, 2, 8));
         Field f = new();
         f.Compute(Protection(), 1f, true);
         Assert.True(At(f, 98, 0) > 0f);
         Assert.Equal(Field.Outside, At(f, 102, 0));
         f.Compute(Protection(), 1f, false);
         Assert.True(At(f, 102, 0) > 0f);
+        // Off the ground a raised box is tested at its own height.
+        Assert.True(At(f, -50, 0) > 0f);
     }
 
     [Theory]
