@@ -1,335 +1,358 @@
 /*
- * Holds the active layer, its shapes and the sampled field, and answers what lies under the map
- * cursor. Cycle moves the layer along. Refresh gathers shapes from Sources, samples them into
- * Field and bumps Version; while Protection is shown and SelfCheck is on, it also compares sampled
- * cells with EffectArea. Hover runs each frame on the large map and turns the cursor into tooltip
- * text. On Protection it names the shapes covering the point; on Range it picks the nearest
- * workbench within a small pixel radius.
+ * Gathers the shapes the ground layer draws and measures how far a point lies inside each one.
+ * Sources turns either the game's player-base effect areas or its workbench list into Shape
+ * instances, each in world space with an XZ bounding box, and Field then samples Shape.Value over
+ * a grid. Signature lets a caller notice when the set of areas or stations changes without
+ * rebuilding anything. Sources keeps static state: the station list read once by reflection, the
+ * trigger layer mask and the collider kinds already logged.
  */
 using System;
 using System.Collections.Generic;
-using System.Text;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace BaseCoverage
 {
-    /// <summary>
-    /// Cycle compares the values explicitly, so their order here does not set the cycle order.
-    /// </summary>
-    internal enum Layer { Proteccion, Alcance, Apagado }
-
-    internal static class Coverage
+    /// <summary>One simple shape: a sphere, a capsule along an axis, a collider tested directly, or a flat circle.</summary>
+    internal sealed class Shape
     {
-        // Protection: a monster cannot spawn within the union of the shapes.
-        // Nothing above 0 on the grid means open to monsters.
-        //
-        // When SelfCheck is on, samples are checked against the game's own test
-        // and disagreements are logged. A couple dozen points per refresh.
-        private const int SelfCheckSamples = 24;
         /// <summary>
-        /// The one-time summary is logged only after this many refreshes have sampled points.
+        /// Selects the formula in Value: Sphere uses A and R, Capsule the segment A-B and R, Circle
+        /// only the x and z of A with R, and Collider asks Col directly.
         /// </summary>
-        private const int SelfCheckReportAfter = 5;
-        /// <summary>
-        /// The counter is never reset, so only ten warnings are written per session, however many
-        /// refreshes follow.
-        /// </summary>
-        private const int MaxMismatchLogs = 10;
-
-        internal static Layer Current = Layer.Apagado;
-        /// <summary>
-        /// Readonly. Compute rewrites the same instance, so holders of this reference always see
-        /// the latest grid.
-        /// </summary>
-        internal static readonly Field Field = new Field();
-        internal static readonly List<Shape> Shapes = new List<Shape>();
-
-        // Bumps whenever the shapes change, so nothing has to look for changes.
-        internal static int Version;
-
-        private static readonly System.Random Rng = new System.Random();
-        /// <summary>
-        /// A buffer reused on every cursor move, so the tooltip does not allocate a new list each
-        /// frame.
-        /// </summary>
-        private static readonly List<(Shape shape, float v)> Hits = new List<(Shape, float)>();
-
-        /// <summary>
-        /// These self-check counters add up across refreshes and layer changes; Clear does not
-        /// reset them.
-        /// </summary>
-        private static int _checks;
-        private static int _agree;
-        private static int _refreshes;
-        private static int _mismatchLogs;
-        private static bool _reported;
-
-        internal static void Cycle()
+        internal enum Kind
         {
-            // Steps Proteccion to Alcance, Alcance to Apagado, then Apagado back to Proteccion.
-            Current = Current == Layer.Proteccion ? Layer.Alcance
-                : Current == Layer.Alcance ? Layer.Apagado : Layer.Proteccion;
-            if (Current == Layer.Apagado)
+            Sphere,
+            Capsule,
+            Collider,
+            Circle
+        }
+
+        internal Kind Type;
+        internal Vector3 A;
+        internal Vector3 B;
+        internal float R;
+        internal Collider Col;
+
+        /// <summary>
+        /// World-space bounding box in the XZ plane; Field unions these to size its grid and
+        /// samples each shape only inside its own box, so a box that is too small clips the shape.
+        /// </summary>
+        internal float MinX, MaxX, MinZ, MaxZ;
+
+        /// <summary>
+        /// The Piece the area belongs to, else the area's root object, or the workbench itself.
+        /// </summary>
+        internal UnityEngine.Object Owner;
+        internal string Label;
+        /// <summary>
+        /// Radius in metres reported for the shape: the area's own radius for collider shapes,
+        /// otherwise R.
+        /// </summary>
+        internal float Shown;
+
+        /// <summary>Signed margin in metres: positive inside the shape, negative outside.</summary>
+        internal float Value(Vector3 p)
+        {
+            switch (Type)
             {
-                Clear();
+                case Kind.Sphere:
+                    // Example: A at the origin, R 10 and p at (6,0,8) give 10 - 10 = 0, on the
+                    // edge; p at (3,0,4) gives 5.
+                    return R - (p - A).magnitude;
+                case Kind.Capsule:
+                    return R - DistanceToSegment(p, A, B);
+                case Kind.Circle:
+                {
+                    // Height is ignored, so the circle covers the whole vertical column through A.
+                    float dx = p.x - A.x;
+                    float dz = p.z - A.z;
+                    return R - Mathf.Sqrt(dx * dx + dz * dz);
+                }
+                default:
+                    if (Col == null)
+                        return -1f;
+                    // ClosestPoint returns p itself when p is inside, so the result is only a
+                    // fixed ±0.5 sign; Cross(0.5, -0.5) then always puts the edge halfway between
+                    // two samples.
+                    Vector3 q = Col.ClosestPoint(p);
+                    return (q - p).sqrMagnitude < 1e-6f ? 0.5f : -0.5f;
             }
         }
 
-        internal static void Refresh()
+        /// <summary>Distance from a point to the segment a-b.</summary>
+        private static float DistanceToSegment(Vector3 p, Vector3 a, Vector3 b)
         {
-            // Collect refills Shapes for the current layer. The grid is then computed with the
-            // protection flag set only on the Protection layer.
-            Sources.Collect(Current, Shapes);
-            Field.Compute(Shapes, Plugin.GridStep.Value, Current == Layer.Proteccion);
-            // Bumping Version tells anything that draws the shapes that they must be rebuilt.
-            Version++;
-
-            if (Current == Layer.Proteccion && Plugin.SelfCheck.Value)
-            {
-                SelfCheck();
-            }
-        }
-
-        internal static void Clear()
-        {
-            Shapes.Clear();
-            Field.Compute(Shapes, 1f, false); // so the value does not carry over between layers
-            Version++;
-        }
-
-        // Who protects a point, named. Brute force over a couple of dozen shapes
-        // for each cursor move, so only the tooltip asks. Null where the point
-        // is outside the loaded area or has no ground.
-        internal static string ProtectionAt(float x, float z, out bool covered)
-        {
-            // Set before any return, so every null result and every open point reports not
-            // covered.
-            covered = false;
-
-            if (ZNetScene.instance == null || ZNetScene.instance.OutsideActiveArea(new Vector3(x, 0f, z)))
-            {
-                return null; // the game treats this part of the map as unreal
-            }
-
-            // No ground height here: nothing to say
-            if (!Ground.Height(x, z, out float y))
-            {
-                return null;
-            }
-
-            Vector3 p = new Vector3(x, y, z);
-            Hits.Clear();
-            foreach (Shape s in Shapes)
-            {
-                // A quick bounding-box test skips shapes that cannot reach the point before Value
-                // is evaluated.
-                if (x < s.MinX || x > s.MaxX || z < s.MinZ || z > s.MaxZ)
-                {
-                    continue;
-                }
-                float v = s.Value(p);
-                // Only a positive value counts as inside, just as a grid value above 0 means
-                // protected.
-                if (v <= 0f)
-                {
-                    continue;
-                }
-                // One per creator, the strongest
-                int at = -1;
-                for (int i = 0; i < Hits.Count; i++)
-                {
-                    // Owners are unique within Hits, so at most one entry matches. All shapes with
-                    // a null Owner share a single entry.
-                    if (Hits[i].shape.Owner == s.Owner)
-                    {
-                        at = i;
-                    }
-                }
-                if (at < 0)
-                {
-                    Hits.Add((s, v));
-                }
-                else if (v > Hits[at].v)
-                {
-                    Hits[at] = (s, v);
-                }
-            }
-
-            if (Hits.Count == 0)
-            {
-                return Lang.T("Monsters can spawn here", "Aquí pueden aparecer monstruos");
-            }
-
-            covered = true;
-            // Strongest first. For example, hits of 7, 3 and 1 list the 7 and 3 shapes, followed
-            // by " +1 more".
-            Hits.Sort((a, b) => b.v.CompareTo(a.v));
-            StringBuilder sb = new StringBuilder(Lang.T("Protected by: ", "Protegido por: "));
-            for (int i = 0; i < Hits.Count && i < 2; i++)
-            {
-                if (i > 0)
-                {
-                    sb.Append(Lang.T(" and ", " y "));
-                }
-                sb.Append(Hits[i].shape.Label).Append(" (").Append(Sources.Metres(Hits[i].shape.Shown)).Append(')');
-            }
-            if (Hits.Count > 2)
-            {
-                sb.Append(" +").Append(Hits.Count - 2).Append(Lang.T(" more", " más"));
-            }
-            return sb.ToString();
-        }
-
-        // Over the solid cells, against the game's own test, on random points,
-        // skipping those within half a metre of the border. Once per refresh,
-        // not every frame.
-        private static void SelfCheck()
-        {
-            Field f = Field;
-            if (f.Empty)
-            {
-                return;
-            }
-
-            // Bounded by 4 × 24 = 96 tries, or by the cell count on small grids; a 5 × 5 grid
-            // allows only 25 tries.
-            for (int tries = 0; tries < SelfCheckSamples * 4 && tries < f.W * f.H; tries++)
-            {
-                int i = Rng.Next(f.W), j = Rng.Next(f.H);
-                float y = f.HeightAt(i, j);
-                float v = f.Values[j * f.W + i];
-                if (float.IsNaN(y) || float.IsInfinity(y) || v == -1000f || Mathf.Abs(v) < 0.5f)
-                {
-                    continue;
-                }
-
-                // Cell to world. With X0 = 100, Step = 1 and i = 5, the sample lies at x = 105.
-                var p = new Vector3(f.X0 + i * f.Step, y, f.Z0 + j * f.Step);
-                // A non-null result means the game sees this point inside a PlayerBase area.
-                bool game = EffectArea.IsPointInsideArea(p, EffectArea.Type.PlayerBase) != null;
-                _checks++;
-                if (game == v > 0f)
-                {
-                    _agree++;
-                }
-                else if (_mismatchLogs++ < MaxMismatchLogs)
-                {
-                    Plugin.Log.LogWarning(string.Format(
-                        "Self-check mismatch at {0}: grid says {1} ({2:0.00} m), "
-                        + "EffectArea.IsPointInsideArea says {3}.",
-                        p, v > 0f ? "protected" : "open", v, game ? "protected" : "open"));
-                }
-
-                // Because _checks carries over between refreshes, each refresh stops at the next
-                // multiple of 24. A refresh that earlier ran out of tries leaves the next one a
-                // shorter run.
-                if (_checks % SelfCheckSamples == 0)
-                {
-                    break;
-                }
-            }
-
-            // Short-circuiting stops counting refreshes once the report is out, so the summary is
-            // logged exactly once.
-            if (!_reported && ++_refreshes >= SelfCheckReportAfter && _checks > 0)
-            {
-                _reported = true;
-                Plugin.Log.LogInfo(string.Format(
-                    "Self-check: {0} of {1} sampled ground points agree with "
-                    + "EffectArea.IsPointInsideArea.", _agree, _checks));
-            }
+            Vector3 ab = b - a;
+            float len2 = ab.sqrMagnitude;
+            // A degenerate segment falls back to point distance and avoids dividing by zero.
+            if (len2 < 1e-8f)
+                return (p - a).magnitude;
+            // t is p's projection as a fraction of the segment, clamped so points past an end
+            // measure to that end; e.g. a=(0,0,0), b=(0,4,0), p=(0,7,0) gives 28/16 = 1.75,
+            // clamped to 1, and distance 3.
+            float t = Mathf.Clamp01(Vector3.Dot(p - a, ab) / len2);
+            return (p - (a + ab * t)).magnitude;
         }
     }
 
-    internal static class Hover
+    internal static class Sources
     {
-        // How near the cursor must be to a workbench, in map pixels
-        private const float WorkbenchPickPx = 12f;
+        internal const string WorkbenchName = "$piece_workbench";
 
-        // What the tooltip shows this frame, and what to mark on the map. Null when nothing is hovered.
-        internal static string Text;
         /// <summary>
-        /// Tooltip accent colour: the Protection edge when covered, grey when open, the Range edge
-        /// on a workbench.
+        /// Stays null when the field is missing or holds another type, and the workbench layer then
+        /// collects nothing.
         /// </summary>
-        internal static Color Accent;
-        /// <summary>
-        /// The workbench whose range circle is marked on the map, or null.
-        /// </summary>
-        internal static UnityEngine.Object Workbench;
+        private static readonly List<CraftingStation> AllStations =
+            HarmonyLib.AccessTools.Field(typeof(CraftingStation), "m_allStations")?.GetValue(null)
+                as List<CraftingStation>;
 
-        internal static void Clear()
+        /// <summary>
+        /// Collider type names already logged, so each kind is reported only once.
+        /// </summary>
+        private static readonly HashSet<string> LoggedKinds = new HashSet<string>();
+        private static int _triggerMask;
+
+        /// <summary>
+        /// Whether the workbench list the game keeps could be found. If the game version moved that field, the
+        /// circles simply do not exist and this says so.
+        /// </summary>
+        internal static bool Bound => AllStations != null;
+
+        /// <summary>
+        /// Signature of the active areas and workbenches, by count and instance, to tell when the set changes.
+        /// </summary>
+        internal static int Signature()
         {
-            Text = null;
-            Workbench = null;
+            List<EffectArea> areas = EffectArea.GetAllAreas();
+            // Seeding with the count and folding in each instance ID in list order means that
+            // adding, removing or reordering areas or stations changes the value. Positions and
+            // radii are not part of it, so moving an area keeps the same signature.
+            int h = areas.Count * 397;
+            foreach (EffectArea a in areas)
+            {
+                if (a != null)
+                    h = h * 31 + a.GetInstanceID();
+            }
+
+            if (AllStations != null)
+            {
+                h = h * 31 + AllStations.Count;
+                foreach (CraftingStation s in AllStations)
+                {
+                    if (s != null)
+                        h = h * 31 + s.GetInstanceID();
+                }
+            }
+
+            return h;
         }
 
-        internal static void Update(Minimap map)
+        internal static void Collect(Layer layer, List<Shape> into)
         {
-            // Clearing first means every early return below leaves nothing hovered.
-            Clear();
-
-            if (Coverage.Current == Layer.Apagado)
+            // The list is reused by the caller; a layer other than the two below leaves it empty.
+            into.Clear();
+            switch (layer)
             {
-                return;
+                case Layer.Proteccion:
+                    CollectProtection(into);
+                    break;
+                case Layer.Alcance:
+                    CollectWorkbenches(into);
+                    break;
             }
+        }
 
-            RawImage img = map.m_mapImageLarge;
-            if (img == null)
+        private static void CollectProtection(List<Shape> into)
+        {
+            if (_triggerMask == 0)
+                _triggerMask = LayerMask.GetMask("character_trigger");
+
+            foreach (EffectArea area in EffectArea.GetAllAreas())
             {
-                return;
+                if (area == null)
+                    continue;
+                // Only areas flagged as player base count; other effect types in the same list are
+                // skipped.
+                if ((area.m_type & EffectArea.Type.PlayerBase) == 0)
+                    continue;
+
+                Collider col = area.GetComponent<Collider>();
+                if (col == null || !col.enabled || !area.gameObject.activeInHierarchy)
+                    continue;
+                // Only colliders on the character_trigger layer are taken.
+                if (((1 << col.gameObject.layer) & _triggerMask) == 0)
+                    continue;
+
+                Shape shape = FromCollider(col);
+                if (shape == null)
+                    continue;
+
+                Piece piece = area.GetComponentInParent<Piece>();
+                // Without a Piece parent, the owner and label come from the root object, with its
+                // clone suffix stripped.
+                shape.Owner = piece != null ? (UnityEngine.Object) piece : area.transform.root.gameObject;
+                shape.Label = piece != null ? Localize(piece.m_name) : CleanName(area.transform.root.name);
+                shape.Shown = shape.Type == Shape.Kind.Collider ? area.GetRadius() : shape.R;
+                into.Add(shape);
             }
+        }
 
-            Vector2 screen = ZInput.pointerPosition;
-            // The pointer over the panel shows no tooltip, so the two do not overlap.
-            if (Hud.PanelContains(screen))
-            {
-                return;
-            }
+        /// <summary>
+        /// Turns an area's collider into a shape in world space, with its scale and rotation. A scaled sphere
+        /// takes its largest axis; boxes and convex meshes are tested with the collider itself; other colliders
+        /// are not drawn.
+        /// </summary>
+        private static Shape FromCollider(Collider col)
+        {
+            Transform t = col.transform;
+            Vector3 s = t.lossyScale;
+            // Absolute scale, so a mirrored transform cannot give a negative radius.
+            s = new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z));
 
-            RectTransform rt = img.rectTransform;
-            // The null camera is what Unity expects for a screen-space overlay canvas.
-            if (!RectTransformUtility.RectangleContainsScreenPoint(rt, screen, null))
+            Shape shape;
+            switch (col)
             {
-                return;
-            }
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rt, screen, null, out Vector2 local))
-            {
-                return;
-            }
+                case SphereCollider sph:
+                    shape = new Shape
+                    {
+                        Type = Shape.Kind.Sphere,
+                        A = t.TransformPoint(sph.center),
+                        R = sph.radius * Mathf.Max(s.x, Mathf.Max(s.y, s.z))
+                    };
+                    shape.B = shape.A;
+                    break;
 
-            MapFrame fr = new MapFrame(map, img, rt.rect);
-
-            if (Coverage.Current == Layer.Proteccion)
-            {
-                // The returned y is the world z, as the call below shows.
-                Vector2 w = fr.ToWorld(local);
-                Text = Coverage.ProtectionAt(w.x, w.y, out bool covered);
-                Accent = covered ? Style.ProtectEdge : Style.OpenAccent;
-                return;
-            }
-
-            // The workbench Range: the workbench nearest the cursor
-            float best = WorkbenchPickPx * WorkbenchPickPx;
-            foreach (Shape s in Coverage.Shapes)
-            {
-                if (s.Owner == null)
+                case CapsuleCollider cap:
                 {
-                    continue; // not one of the workbenches
+                    Vector3 dir;
+                    float a, b;
+                    // Unity's direction 0, 1 and 2 mean local X, Y and Z; a is the scale along the
+                    // axis and b the largest of the other two, which scales the radius.
+                    switch (cap.direction)
+                    {
+                        case 0:
+                            dir = Vector3.right;
+                            a = s.x;
+                            b = Mathf.Max(s.y, s.z);
+                            break;
+                        case 2:
+                            dir = Vector3.forward;
+                            a = s.z;
+                            b = Mathf.Max(s.x, s.y);
+                            break;
+                        default:
+                            dir = Vector3.up;
+                            a = s.y;
+                            b = Mathf.Max(s.x, s.z);
+                            break;
+                    }
+
+                    float r = cap.radius * b;
+                    // Half the straight part: the scaled height minus both rounded ends, never
+                    // negative. Example: height 4, radius 1 and unit scale give r 1 and half 1, so
+                    // A and B sit 1 m on each side of the centre.
+                    float half = Mathf.Max(cap.height * a * 0.5f - r, 0f);
+                    Vector3 c = t.TransformPoint(cap.center);
+                    Vector3 axis = t.TransformDirection(dir).normalized;
+
+                    shape = new Shape
+                    {
+                        Type = Shape.Kind.Capsule,
+                        A = c + axis * half,
+                        B = c - axis * half,
+                        R = r
+                    };
+                    break;
                 }
-                // Measured in the map's local pixels from the shape's A point, so the pick radius
-                // stays the same at every zoom.
-                float d = (fr.ToLocal(s.A.x, s.A.z) - local).sqrMagnitude;
-                if (d <= best)
-                {
-                    best = d;
-                    Workbench = s.Owner;
-                    Text = Sources.Localize("$piece_workbench") + " · " + Sources.Metres(s.R)
-                        + Lang.T(" to build and repair", " para construir y reparar");
-                    Accent = Style.RangeEdge;
-                }
+
+                case BoxCollider _:
+                case MeshCollider mesh when mesh.convex:
+                    // Boxes and convex meshes are tested with the collider's own ClosestPoint.
+                    shape = new Shape { Type = Shape.Kind.Collider, Col = col };
+                    // col.bounds is in world space, so the box already covers the rotated
+                    // collider.
+                    Bounds bounds = col.bounds;
+                    shape.MinX = bounds.min.x;
+                    shape.MaxX = bounds.max.x;
+                    shape.MinZ = bounds.min.z;
+                    shape.MaxZ = bounds.max.z;
+                    // Field samples off the ground at A's height, so A is the collider's centre.
+                    shape.A = bounds.center;
+                    LogKind(col);
+                    return shape;
+
+                default:
+                    // Other colliders (such as non-convex meshes) are not supported: not drawn.
+                    LogKind(col);
+                    return null;
             }
+
+            // Bounds in the plane: the segment's ends grown by the radius.
+            shape.MinX = Mathf.Min(shape.A.x, shape.B.x) - shape.R;
+            shape.MaxX = Mathf.Max(shape.A.x, shape.B.x) + shape.R;
+            shape.MinZ = Mathf.Min(shape.A.z, shape.B.z) - shape.R;
+            shape.MaxZ = Mathf.Max(shape.A.z, shape.B.z) + shape.R;
+            return shape;
+        }
+
+        private static void LogKind(Collider col)
+        {
+            string kind = col.GetType().Name;
+            if (LoggedKinds.Add(kind))
+            {
+                Plugin.Log.LogInfo("PlayerBase area with a " + kind + " on " + col.transform.root.name + ": " +
+                    (col is BoxCollider || col is MeshCollider && ((MeshCollider)col).convex
+                        ? "tested with Collider.ClosestPoint (edge not interpolated)"
+                        : "not drawn (shape not supported)"));
+            }
+        }
+
+        private static void CollectWorkbenches(List<Shape> into)
+        {
+            if (AllStations == null)
+                return;
+            foreach (CraftingStation ws in AllStations)
+            {
+                // Other crafting stations are ignored; only names equal to WorkbenchName pass.
+                if (ws == null || ws.m_name != WorkbenchName)
+                    continue;
+                Vector3 p = ws.transform.position;
+                float r = ws.GetStationBuildRange();
+                into.Add(new Shape
+                {
+                    Type = Shape.Kind.Circle,
+                    A = p,
+                    B = p,
+                    R = r,
+                    Owner = ws,
+                    Label = Localize(ws.m_name),
+                    Shown = r,
+                    MinX = p.x - r,
+                    MaxX = p.x + r,
+                    MinZ = p.z - r,
+                    MaxZ = p.z + r
+                });
+            }
+        }
+
+        internal static string Localize(string token)
+        {
+            return Localization.instance != null ? Localization.instance.Localize(token) : token;
+        }
+
+        private static string CleanName(string name)
+        {
+            // Cuts everything from the first "(Clone)" onward and trims, e.g. "Tower(Clone) 2"
+            // becomes "Tower".
+            int i = name.IndexOf("(Clone)", StringComparison.Ordinal);
+            return (i >= 0 ? name.Substring(0, i) : name).Trim();
+        }
+
+        internal static string Metres(float m)
+        {
+            // Rounds to the nearest whole metre with invariant digits, e.g. 7.6 becomes "8 m".
+            return Mathf.RoundToInt(m).ToString(System.Globalization.CultureInfo.InvariantCulture) + " m";
         }
     }
 }
