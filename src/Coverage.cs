@@ -199,7 +199,7 @@ namespace BaseCoverage
                 int i = Rng.Next(f.W), j = Rng.Next(f.H);
                 float y = f.HeightAt(i, j);
                 float v = f.Values[j * f.W + i];
-                if (float.IsNaN(y) || float.IsInfinity(y) || v == -1000f || Mathf.Abs(v) < 0.5f)
+                if (float.IsNaN(y) || float.IsInfinity(y) || v == Field.Outside || Mathf.Abs(v) < 0.5f)
                 {
                     continue;
                 }
@@ -325,7 +325,7 @@ namespace BaseCoverage
                 {
                     best = d;
                     Workbench = s.Owner;
-                    Text = Sources.Localize("$piece_workbench") + " · " + Sources.Metres(s.R)
+                    Text = Sources.Localize(Sources.WorkbenchName) + " · " + Sources.Metres(s.R)
                         + Lang.T(" to build and repair", " para construir y reparar");
                     Accent = Style.RangeEdge;
                 }

@@ -227,7 +227,7 @@ namespace BaseCoverage
             float radius = Plugin.GroundRadius.Value;
             float step = f.Step;
             Color32 fill = protect ? Style.ProtectFill : Style.RangeFill;
-            float peak = protect ? 0.28f : 0.18f;
+            float peak = protect ? Style.ProtectFillWorld : Style.RangeFillWorld;
 
             // The field column and row nearest the player, so the square grid shares the field's
             // cell corners and reads Values and heights directly by index.

@@ -149,7 +149,7 @@ internal sealed class Hud : MonoBehaviour
             GUI.Label(Text(line1), Lang.T("Protected: monsters do not spawn",
                 "Protegido: no aparecen monstruos"), _legend);
             // A grey border around a transparent centre stands for uncovered ground.
-            Swatch(line2, new Color32(150, 150, 150, 255), new Color(0, 0, 0, 0));
+            Swatch(line2, Style.OpenAccent, new Color(0, 0, 0, 0));
             GUI.Label(Text(line2), Lang.T("No color: monsters can spawn",
                 "Sin color: pueden aparecer monstruos"), _legend);
         }
@@ -165,7 +165,7 @@ internal sealed class Hud : MonoBehaviour
             GUI.DrawTexture(new Rect(line2.x + 1f, line2.y + (line2.height - 16f) / 2f, 16f, 16f),
                 _diamond);
             GUI.color = saved;
-            GUI.Label(Text(line2), Sources.Localize("$piece_workbench"), _legend);
+            GUI.Label(Text(line2), Sources.Localize(Sources.WorkbenchName), _legend);
         }
     }
 

@@ -324,14 +324,14 @@ internal sealed class MapLines : MaskableGraphic
         if (Coverage.Current == Layer.Proteccion)
         {
             // Protection shows only a 2-pixel outline; its fill comes from MapFill.
-            AddEdges(vh, f, frame, 2f, Style.ProtectEdge);
+            AddEdges(vh, f, frame, Style.ProtectEdgeWidth, Style.ProtectEdge);
             return;
         }
 
         // Range: a haloed outline, each workbench's marker and, when
         // hovered, its radius.
         AddEdges(vh, f, frame, 5.5f, Style.Halo);
-        AddEdges(vh, f, frame, 2.5f, Style.RangeEdge);
+        AddEdges(vh, f, frame, Style.RangeEdgeWidth, Style.RangeEdge);
 
         foreach (Shape shape in Coverage.Shapes)
         {
@@ -349,13 +349,13 @@ internal sealed class MapLines : MaskableGraphic
                 // 3-pixel ring.
                 float r = shape.R * frame.Scale;
                 AddCircle(vh, p, r, 6f, Style.Halo);
-                AddCircle(vh, p, r, 3f, Style.HoverCircle);
+                AddCircle(vh, p, r, Style.HoverCircleWidth, Style.HoverCircle);
             }
 
             // Hovered markers are larger, and each marker has a halo diamond 1.5 pixels bigger
             // underneath.
-            float size = hover ? 7f : 5f;
-            AddDiamond(vh, p, size + 1.5f, Style.Halo);
+            float size = hover ? Style.DiamondHover : Style.Diamond;
+            AddDiamond(vh, p, size + Style.HaloWidth, Style.Halo);
             AddDiamond(vh, p, size, hover ? Style.HoverCircle : Style.RangeEdge);
         }
     }
