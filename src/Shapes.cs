@@ -191,7 +191,7 @@ namespace BaseCoverage
                 Piece piece = area.GetComponentInParent<Piece>();
                 // Without a Piece parent, the owner and label come from the root object, with its
                 // clone suffix stripped.
-                shape.Owner = piece != null ? (UnityEngine.Object) piece : area.transform.root.gameObject;
+                shape.Owner = piece != null ? piece : area.transform.root.gameObject;
                 shape.Label = piece != null ? Localize(piece.m_name) : CleanName(area.transform.root.name);
                 shape.Shown = shape.Type == Shape.Kind.Collider ? area.GetRadius() : shape.R;
                 into.Add(shape);
