@@ -94,7 +94,7 @@ namespace BaseCoverage
         }
 
         /// <summary>
-        /// Called every frame while the deck is on screen: keeps the object created, enabled only while there is
+        /// Called every frame while there is a local player: keeps the object created, enabled only while there is
         /// something to show, and rebuilds it when the layout changes or the player moves.
         /// </summary>
         internal static void Tick(Player player, bool visible)

@@ -246,7 +246,7 @@ internal sealed class MapFill : MaskableGraphic
 }
 
 /// <summary>
-/// Edge segments, filled circles and the material diamonds. Edges come
+/// Edge segments, the hover circle and the workbench diamonds. Edges come
 /// precomputed from Field, interior edges already removed.
 /// </summary>
 internal sealed class MapLines : MaskableGraphic
